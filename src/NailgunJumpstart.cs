@@ -143,10 +143,11 @@ namespace Overshoot
             // Capped at 5. A multiplier below 1 adds nothing rather than draining.
             float charge = Mathf.Min(5f, __instance.charge + Mathf.Max(0f, extra));
             // Each attached member takes the group maximum in its own Update, so the
-            // fastest-charging plug carries the rest.
+            // fastest-charging plug carries the rest. Its own charge is skipped: vanilla has just
+            // raised it past the cap.
             foreach (var z in group.Members)
             {
-                if (z != null && z.attached && z.charge > charge)
+                if (z != null && z != __instance && z.attached && z.charge > charge)
                     charge = z.charge;
             }
             __instance.charge = charge;
