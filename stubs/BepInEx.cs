@@ -46,9 +46,9 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public string SourceName { get; }
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
-        public void LogInfo(object data) => Console.WriteLine("[Info   :" + SourceName + "] " + data);
+        readonly string sourceName;
+        public ManualLogSource(string sourceName) { this.sourceName = sourceName; }
+        public void LogInfo(object data) => Console.WriteLine("[Info   :" + sourceName + "] " + data);
     }
 
     public static class Logger

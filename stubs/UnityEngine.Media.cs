@@ -50,7 +50,6 @@ namespace UnityEngine
     public class MaterialPropertyBlock
     {
         internal readonly Dictionary<int, Color> colors = new Dictionary<int, Color>();
-        public bool isEmpty => colors.Count == 0;
         public void Clear() => colors.Clear();
         public void SetColor(int id, Color value) => colors[id] = value;
         public Color GetColor(int id) => colors.TryGetValue(id, out Color c) ? c : default;

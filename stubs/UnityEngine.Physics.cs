@@ -16,8 +16,6 @@ namespace UnityEngine
         public float mass = 1f;
         internal Vector3 acceleration, angularAcceleration;
 
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) =>
             Apply(ref velocity, ref acceleration, force, mode);
 
@@ -84,11 +82,7 @@ namespace UnityEngine
                 c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0 && c.Raycast(origin, dir, maxDistance));
         }
 
-        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true)
-        {
-            var key = Pair(a, b);
-            if (ignore) ignored.Add(key); else ignored.Remove(key);
-        }
+        public static void IgnoreCollision(Collider a, Collider b) => ignored.Add(Pair(a, b));
 
         public static bool GetIgnoreCollision(Collider a, Collider b) => ignored.Contains(Pair(a, b));
 
