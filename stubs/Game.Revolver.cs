@@ -20,10 +20,26 @@ public class Revolver : MonoBehaviour
     private Light celight;
     private WeaponIdentifier wid;
     private WeaponCharges wc;
+    private Quaternion twirlPose;
+    private float cePitch;
 
-    private void Update() { }
+    private void Start()
+    {
+        if (twirlBone != null) twirlPose = twirlBone.localRotation;
+        if (ceaud != null) cePitch = ceaud.pitch;
+    }
 
-    private void LateUpdate() { }
+    // The game sets the crackle's pitch each frame and its animation poses the bone before
+    // LateUpdate, so neither keeps what the last frame added.
+    private void Update()
+    {
+        if (ceaud != null) ceaud.pitch = cePitch;
+    }
+
+    private void LateUpdate()
+    {
+        if (twirlBone != null) twirlBone.localRotation = twirlPose;
+    }
 
     public void Shoot(int shotType = 1)
     {

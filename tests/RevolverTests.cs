@@ -123,15 +123,19 @@ namespace Overshoot.Tests
             {
                 r.twirlBone = new GameObject("Twirl").transform;
                 Hold(r);
-                Overcharge.Get(r).Over = 200f;
             }
-            Frames(1);
+            using (Setting(Plugin.SpinPerHundred, 900f))
+            using (Setting(Plugin.GrowthPerSecond, 50f))
+            using (Setting(Plugin.AccelerationPerSecond, 0f))
+                Frames(40, 0.025f);
+
+            // Over grows 1.25 a frame to 50, so the kept angle is 9 x 0.025 x 1.25 x (1 + ... + 40),
+            // and each frame turns the bone that far past its pose, not past the last frame's turn.
             OverState s = Overcharge.Get(gun);
-            Assert.Equal(s.Over / 100f * 1500f, s.SpinSpeed, 0.01f);
-            Assert.Equal(s.SpinSpeed * 0.02f, Quaternion.Angle(Quaternion.identity, gun.twirlBone.localRotation), 0.05f);
-            Assert.Equal(Vector3.forward, gun.twirlBone.localRotation * Vector3.forward);
-            Assert.Equal(Vector3.right, alt.twirlBone.localRotation * Vector3.right);
-            Assert.True(Quaternion.Angle(Quaternion.identity, alt.twirlBone.localRotation) > 1f);
+            Assert.Equal(50f, s.Over, 0.01f);
+            Assert.Equal(230.625f, s.ExtraAngle, 0.05f);
+            Assert.True(Quaternion.Angle(Quaternion.AngleAxis(s.ExtraAngle, Vector3.forward), gun.twirlBone.localRotation) < 0.05f);
+            Assert.True(Quaternion.Angle(Quaternion.AngleAxis(s.ExtraAngle, Vector3.left), alt.twirlBone.localRotation) < 0.05f);
             Assert.Equal(1f + s.Over / 100f * 0.15f, crackle.pitch, 0.001f);
 
             Set(gun, "chargingPierce", false);
