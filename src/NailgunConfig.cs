@@ -47,8 +47,8 @@ namespace Overshoot
                 "Keep firing magnets while alt fire is held.");
             InfiniteMagnets = cfg.Bind("Nailgun - Magnet (Blue)", "InfiniteMagnets", true,
                 "Magnets never run out.");
-            // From base pitch 1 at 0.03 per shot, the 2x cap is reached on the 34th consecutive
-            // shot.
+            // From base pitch 1 at 0.03 per shot, the 2x cap is reached on the 35th shot of a burst
+            // (the first plays at base pitch).
             BurstPitchPerShot = cfg.Bind("Nailgun - Magnet (Blue)", "BurstPitchPerShot", 0.03f,
                 "Magnet shot sound rises by this much pitch for each shot in a continuous burst (capped at 2x).");
             BurstVolumeScale = cfg.Bind("Nailgun - Magnet (Blue)", "BurstVolumeScale", 0.6f,
