@@ -1,10 +1,6 @@
-using System;
 using System.Collections.Generic;
-using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace Overshoot
 {

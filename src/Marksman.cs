@@ -1,12 +1,9 @@
-using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using Logger = BepInEx.Logging.Logger;
-using BepInEx.Logging;
 
 namespace Overshoot
 {

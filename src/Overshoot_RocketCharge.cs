@@ -1,7 +1,4 @@
-using System;
 using System.Runtime.CompilerServices;
-using System.Linq;
-using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;

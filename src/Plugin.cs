@@ -1,9 +1,7 @@
 using BepInEx;
 using BepInEx.Configuration;
-using Logger = BepInEx.Logging.Logger;
 using BepInEx.Logging;
 using HarmonyLib;
-using UnityEngine;
 
 namespace Overshoot
 {
