@@ -57,7 +57,6 @@ namespace Overshoot
             }
             if (live.Count < 2) return;
             HashSet<Coin> used = new HashSet<Coin>();
-            List<Coin> merged = new List<Coin>();
             for (int i = 0; i < live.Count; i++)
             {
                 Coin small = live[i];
@@ -80,7 +79,7 @@ namespace Overshoot
                     if ((small.transform.position - big.transform.position).sqrMagnitude > radius * radius) continue;
                     used.Add(small);
                     used.Add(big);
-                    merged.Add(Merge(small, big, rev));
+                    Merge(small, big, rev);
                     // The small coin is used up, so it moves on to the next i.
                     break;
                 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 
@@ -45,7 +46,7 @@ namespace Overshoot
         /// <summary>
         /// Patches every CreateEnviroGibs overload that takes a float.
         /// </summary>
-        static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+        static IEnumerable<MethodBase> TargetMethods()
         {
             foreach (var m in AccessTools.GetDeclaredMethods(typeof(SceneHelper)))
             {
@@ -60,7 +61,7 @@ namespace Overshoot
         /// <summary>
         /// Writes to __args change the arguments the original receives.
         /// </summary>
-        static void Prefix(object[] __args, System.Reflection.MethodBase __originalMethod)
+        static void Prefix(object[] __args, MethodBase __originalMethod)
         {
             float maxScale = Plugin.MaxDebrisScale.Value;
             RevolverBeam beam = DebrisLimit.Current;
@@ -70,9 +71,8 @@ namespace Overshoot
             if (beam.beamType != RevolverBeam.BeamType.Revolver) return;
 
             // Limit relative to the unmodified super shot damage of this gun variation.
-            float baseDamage;
             // No limit until a super shot of this variation has recorded its base damage.
-            if (!DebrisLimit.BaseDamage.TryGetValue(beam.gunVariation, out baseDamage) || baseDamage <= 0f) return;
+            if (!DebrisLimit.BaseDamage.TryGetValue(beam.gunVariation, out float baseDamage) || baseDamage <= 0f) return;
             float limit = baseDamage * maxScale;
 
             int maxCount = Mathf.RoundToInt(3f * limit);

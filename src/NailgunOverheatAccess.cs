@@ -48,7 +48,7 @@ namespace Overshoot
             Vector3 position2 = position + euler;
             // With environment within 1 unit ahead, the spawn point is kept at the camera instead
             // of 1 unit forward.
-            if (Physics.Raycast(position, euler, 1f, (int)LayerMaskDefaults.Get(LMD.Environment)))
+            if (Physics.Raycast(position, euler, 1f, LayerMaskDefaults.Get(LMD.Environment)))
                 position2 = position;
 
             var nailObject = Object.Instantiate(ng.heatedNail, position2, ng.transform.rotation);

@@ -74,7 +74,6 @@ namespace Overshoot
                 }
                 var cc = OverheatAccess.Cc(ng);
                 if (cc != null) cc.CameraShake(0.5f);
-                nail = null;
             }
         }
     }

@@ -35,8 +35,7 @@ namespace Overshoot
 
             // Buff the beams spawned from the super shot prefab, each only once.
             string name = proto.name + "(Clone)";
-            var beams = Object.FindObjectsOfType<RevolverBeam>();
-            foreach (var beam in beams)
+            foreach (var beam in Object.FindObjectsOfType<RevolverBeam>())
             {
                 if (beam.gameObject.name != name) continue;
                 if (BeamTracker.IsProcessed(beam)) continue;

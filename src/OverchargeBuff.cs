@@ -14,8 +14,7 @@ namespace Overshoot
 
         public static bool IsProcessed(RevolverBeam b)
         {
-            object unused;
-            return Seen.TryGetValue(b, out unused);
+            return Seen.TryGetValue(b, out _);
         }
 
         public static void MarkProcessed(RevolverBeam b)
@@ -39,10 +38,9 @@ namespace Overshoot
                 beam.enemyDamageOverride *= dmgMul;
 
             // Force grows the same way with ForcePerHundred.
-            int baseForce = beam.bulletForce;
             float forceMul = 1f + factor * Plugin.ForcePerHundred.Value;
             // Rounded to an int: force 100 at factor 1.5 becomes 250.
-            beam.bulletForce = Mathf.RoundToInt(baseForce * forceMul);
+            beam.bulletForce = Mathf.RoundToInt(beam.bulletForce * forceMul);
 
             // Sharpshooter ricochet bonus stacks on top of its variation default.
             if (gun.gunVariation == 2)

@@ -136,13 +136,13 @@ namespace Overshoot
             if (!RocketAccess.Applies()) return;
             // Only moving rockets that are frozen are affected.
             if (!(__instance.rocket && __instance.rocketSpeed != 0f) || !__instance.frozen) return;
-            Rigidbody rb = RocketAccess.Rb.Invoke(__instance);
+            Rigidbody rb = RocketAccess.Rb(__instance);
             if (rb == null || rb.isKinematic) return;
             // Velocity is rewritten every fixed step, so it overrides whatever the game set. Spin
             // is cleared so the heading stays fixed.
             rb.velocity = -__instance.transform.forward * __instance.rocketSpeed * RocketLauncherConfig.ReverseSpeedMultiplier.Value;
             rb.angularVelocity = Vector3.zero;
-            GameObject fx = RocketAccess.FreezeEffect.Invoke(__instance);
+            GameObject fx = RocketAccess.FreezeEffect(__instance);
             if (fx != null && fx.activeSelf) fx.SetActive(false);
         }
     }
@@ -219,7 +219,7 @@ namespace Overshoot
         {
             if (!CannonAccess.Applies(__instance)) return;
             CannonState s = CannonAccess.States.GetOrCreateValue(__instance);
-            float charge = CannonAccess.CbCharge.Invoke(__instance);
+            float charge = CannonAccess.CbCharge(__instance);
             InputManager im = MonoSingleton<InputManager>.Instance;
             bool fire = im != null && im.InputSource.Fire2.IsPressed;
             if (charge >= 1f && fire)
@@ -243,7 +243,7 @@ namespace Overshoot
             if (s.Over <= 0f) return;
 
             // keep the arm going round, and recolour it with the same rainbow the core eject uses
-            RectTransform arm = CannonAccess.TimerArm.Invoke(__instance);
+            RectTransform arm = CannonAccess.TimerArm(__instance);
             if (arm != null)
             {
                 // Negative z turns one way continuously. At 1 turn per full, Over 1.25 puts the
@@ -251,8 +251,8 @@ namespace Overshoot
                 arm.localRotation = Quaternion.Euler(0f, 0f,
                     -s.Over * 360f * RocketLauncherConfig.CannonArmTurnsPerFull.Value);
             }
-            Image[] imgs = CannonAccess.Colorables.Invoke(__instance);
-            float[] alphas = CannonAccess.Transparencies.Invoke(__instance);
+            Image[] imgs = CannonAccess.Colorables(__instance);
+            float[] alphas = CannonAccess.Transparencies(__instance);
             if (imgs != null)
             {
                 // The floor avoids dividing by zero. Over 1.5 with a 3-full cycle gives hue 0.5.
@@ -268,7 +268,7 @@ namespace Overshoot
                 }
             }
             // the charge sound gets higher the longer it's held
-            AudioSource charging = CannonAccess.ChargeSound.Invoke(__instance);
+            AudioSource charging = CannonAccess.ChargeSound(__instance);
             if (charging != null)
             {
                 // Pitch starts at 1.5 and is capped at 3. Over 2 at 0.15 per full gives 1.8.
@@ -318,7 +318,7 @@ namespace Overshoot
             }
             if (best != null)
             {
-                Rigidbody rb = CannonAccess.BallRb.Invoke(best);
+                Rigidbody rb = CannonAccess.BallRb(best);
                 if (rb == null) rb = best.GetComponent<Rigidbody>();
                 if (rb != null)
                 {
@@ -339,7 +339,7 @@ namespace Overshoot
                 });
             }
 
-            AudioSource aud = CannonAccess.Aud.Invoke(__instance);
+            AudioSource aud = CannonAccess.Aud(__instance);
             if (aud != null)
             {
                 // Volume is capped at 1 and pitch never drops below 0.3.
@@ -359,7 +359,7 @@ namespace Overshoot
             // Extra gravity applies only before the ball's launched flag is set, and never to
             // kinematic bodies.
             if (__instance.launched) return;
-            Rigidbody rb = CannonAccess.BallRb.Invoke(__instance);
+            Rigidbody rb = CannonAccess.BallRb(__instance);
             if (rb == null || rb.isKinematic) return;
             // The acceleration is the body's own gravity vector times the bonus. A bonus of 0.1
             // means 10% stronger gravity.
@@ -415,22 +415,22 @@ namespace Overshoot
         {
             if (!OilAccess.Applies(__instance)) return;
             OilState s = OilAccess.States.GetOrCreateValue(__instance);
-            bool spraying = OilAccess.FiringNapalm.Invoke(__instance);
+            bool spraying = OilAccess.FiringNapalm(__instance);
             // MoveTowards falls back to 0 and never goes below it.
             if (spraying) s.Ramp += RocketLauncherConfig.OilRampPerSecond.Value * Time.deltaTime;
             else s.Ramp = Mathf.MoveTowards(s.Ramp, 0f, RocketLauncherConfig.OilDecayPerSecond.Value * Time.deltaTime);
 
             // the meter fills and wraps with each full turn; the arm turns with the ramp
-            Image meter = OilAccess.TimerMeter.Invoke(__instance);
+            Image meter = OilAccess.TimerMeter(__instance);
             if (meter != null)
                 meter.fillAmount = s.Ramp <= 0f ? 0f : Mathf.Repeat(s.Ramp, 1f) < 0.001f ? 1f : Mathf.Repeat(s.Ramp, 1f);
-            RectTransform arm = OilAccess.TimerArm.Invoke(__instance);
+            RectTransform arm = OilAccess.TimerArm(__instance);
             // Ramp 0 gives 360°, the same as 0°. Ramp 0.25 gives 270°, so the angle decreases as
             // the ramp climbs.
             if (arm != null) arm.localRotation = Quaternion.Euler(0f, 0f, 360f * (1f - s.Ramp));
 
             // harsher spray as the ramp climbs
-            AudioSource[] napalm = OilAccess.NapalmSounds.Invoke(__instance);
+            AudioSource[] napalm = OilAccess.NapalmSounds(__instance);
             if (napalm != null && spraying)
             {
                 foreach (AudioSource a in napalm)

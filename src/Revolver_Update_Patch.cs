@@ -58,7 +58,7 @@ namespace Overshoot
             float total = 100f + s.Over;
 
             // Grow the charge effect with the total charge (local scale only).
-            if (r.chargeEffect != null && r.gunVariation == 0)
+            if (r.chargeEffect != null)
             {
                 // Total 100 gives scale 2 and total 300 gives 6; uncapped when VisualScaleCap is 0
                 // or less.
@@ -71,7 +71,7 @@ namespace Overshoot
             // Raise the fire crackle pitch.
             AudioSource ceaud = Overcharge.Ceaud(r);
             
-            if (ceaud!=null && r.gunVariation == 0)
+            if (ceaud != null)
             {
                 // Pitch 0.5 at total 100 and reaches the ceiling of 3 at total 600.
                 ceaud.pitch = Mathf.Min(3f, total * 0.005f);
