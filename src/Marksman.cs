@@ -185,7 +185,7 @@ namespace Overshoot
             Camera cam = Camera.main;
             // Distances are measured from the camera position, or from the origin with no main
             // camera.
-            Vector3 fwd = cam != null ? cam.transform.position : Vector3.zero;
+            Vector3 camPos = cam != null ? cam.transform.position : Vector3.zero;
 
             // The coin just thrown is the unclaimed coin from this weapon closest to the camera.
             Coin spawned = null;
@@ -195,7 +195,7 @@ namespace Overshoot
                 // Coins already shot or already claimed are skipped.
                 if (c == null || c.shot || MarksmanAccess.Seen.TryGetValue(c, out _)) continue;
                 if (c.sourceWeapon != __instance.gc.currentWeapon) continue;
-                float d = (c.transform.position - fwd).sqrMagnitude;
+                float d = (c.transform.position - camPos).sqrMagnitude;
                 if (d < best) { best = d; spawned = c; }
             }
             if (spawned == null) return;

@@ -107,11 +107,11 @@ namespace Overshoot
                 var cols = z.GetComponentsInChildren<Collider>();
                 // Each new plug is paired with every earlier member, so all plug pairs are
                 // covered: 25 plugs make 300 pairs.
-                foreach (var og in group.Members)
+                foreach (var member in group.Members)
                 {
-                    if (og == null) continue;
+                    if (member == null) continue;
                     foreach (var c1 in cols)
-                        foreach (var c2 in og.GetComponentsInChildren<Collider>())
+                        foreach (var c2 in member.GetComponentsInChildren<Collider>())
                             if (c1 != null && c2 != null) Physics.IgnoreCollision(c1, c2);
                 }
 

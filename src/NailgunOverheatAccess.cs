@@ -44,14 +44,14 @@ namespace Overshoot
             if (cc == null || ng.heatedNail == null) return null;
 
             Vector3 position = cc.transform.position;
-            Vector3 euler = cc.transform.forward;
-            Vector3 position2 = position + euler;
+            Vector3 forward = cc.transform.forward;
+            Vector3 spawnPos = position + forward;
             // With environment within 1 unit ahead, the spawn point is kept at the camera instead
             // of 1 unit forward.
-            if (Physics.Raycast(position, euler, 1f, LayerMaskDefaults.Get(LMD.Environment)))
-                position2 = position;
+            if (Physics.Raycast(position, forward, 1f, LayerMaskDefaults.Get(LMD.Environment)))
+                spawnPos = position;
 
-            var nailObject = Object.Instantiate(ng.heatedNail, position2, ng.transform.rotation);
+            var nailObject = Object.Instantiate(ng.heatedNail, spawnPos, ng.transform.rotation);
             var targeter = Targeter(ng);
             // Auto-aim replaces both the spawn point (1 unit toward the aim point) and the facing.
             // Spread is still applied afterwards.

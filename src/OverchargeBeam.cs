@@ -26,10 +26,10 @@ namespace Overshoot
             s.HeldTime = 0f;
             GameObject proto = __instance.revolverBeamSuper;
             if (proto == null) return;
-            RevolverBeam rb = proto.GetComponent<RevolverBeam>();
+            RevolverBeam protoBeam = proto.GetComponent<RevolverBeam>();
             // Recorded before the early return, so plain super shots also set the debris base. The
             // prefab itself is never buffed, only its clones.
-            if (rb != null) DebrisLimit.BaseDamage[__instance.gunVariation] = rb.damage;
+            if (protoBeam != null) DebrisLimit.BaseDamage[__instance.gunVariation] = protoBeam.damage;
 
             if (__state <= 0f) return;
 

@@ -438,18 +438,18 @@ namespace Overshoot
                     if (a == null) continue;
                     // Base pitch and volume are stored once per source, so the rises are applied
                     // to them rather than stacking each frame.
-                    if (!OilAccess.SoundBase.TryGetValue(a, out float[] basePP))
+                    if (!OilAccess.SoundBase.TryGetValue(a, out float[] baseSound))
                     {
-                        basePP = new[] { a.pitch, a.volume };
-                        OilAccess.SoundBase.Add(a, basePP);
+                        baseSound = new[] { a.pitch, a.volume };
+                        OilAccess.SoundBase.Add(a, baseSound);
                     }
                     // t approaches 1 without reaching it. Ramp 1 gives about 0.63 and Ramp 3 about
                     // 0.95, so at a 0.4 rise the pitch gains about 0.25 after one turn.
                     float t = 1f - Mathf.Exp(-s.Ramp);
-                    a.pitch = Mathf.Min(3f, basePP[0] + t * RocketLauncherConfig.OilSoundPitchRise.Value);
+                    a.pitch = Mathf.Min(3f, baseSound[0] + t * RocketLauncherConfig.OilSoundPitchRise.Value);
                     // Volume rises as a fraction of its base and is capped at 1. Pitch is capped
                     // at 3.
-                    a.volume = Mathf.Min(1f, basePP[1] * (1f + t * RocketLauncherConfig.OilSoundVolumeRise.Value));
+                    a.volume = Mathf.Min(1f, baseSound[1] * (1f + t * RocketLauncherConfig.OilSoundVolumeRise.Value));
                 }
             }
         }
