@@ -144,7 +144,6 @@ namespace Overshoot
             // The game throws the first coin itself on the press; start the timer from it.
             if (inp.InputSource.Fire2.WasPerformedThisFrame)
             {
-                // The game throws the first coin on this frame, so only the timer is started.
                 s.Timer = interval;
                 return;
             }
